@@ -190,10 +190,18 @@ public sealed class CloudApi
         return Upload(j);
     }
 
-    public async Task<UploadAnswer> UploadStatus(Guid id, CancellationToken ct)
+    /// <summary>Where an upload stands. null — the server no longer knows it (404).</summary>
+    public async Task<UploadAnswer?> UploadStatus(Guid id, CancellationToken ct)
     {
-        var j = await WithSession(c => Send(HttpMethod.Get, $"v1/uploads/{id}", c), ct);
-        return Upload(j);
+        try
+        {
+            var j = await WithSession(c => Send(HttpMethod.Get, $"v1/uploads/{id}", c), ct);
+            return Upload(j);
+        }
+        catch (ApiException e) when (e.Status == 404)
+        {
+            return null;
+        }
     }
 
     public async Task<(Dictionary<int, string> Uploaded, Dictionary<int, Uri> Urls)> PartLinks(Guid id, int[] parts, CancellationToken ct)

@@ -39,6 +39,53 @@ public sealed class Downloader {
         };
     }
 
+    /// <summary>
+    /// Appends the rest of the file to <paramref name="part"/>, from its length on, in blocks of
+    /// <see cref="Chunk"/>: <paramref name="allowed"/> says before each block how many bytes may still be
+    /// fetched, <paramref name="progress"/> hears each block.
+    /// </summary>
+    public async Task Get(Uri url, string part, long size, Func<long> allowed, Action<long> progress, CancellationToken ct) {
+        await using var file = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, Chunk, FileOptions.Asynchronous);
+        var have = file.Seek(0, SeekOrigin.End);
+        if (have >= size) return;
+
+        // Reset to a full Silence whenever a block arrives, so only a stall ends the request.
+        using var quiet = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        quiet.CancelAfter(Silence);
+        try {
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            if (have > 0) request.Headers.Range = new RangeHeaderValue(have, null);
+
+            using var r = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, quiet.Token);
+            if (!r.IsSuccessStatusCode) await Refuse(r, ct);
+
+            // A storage that ignores the Range sends the whole file again.
+            if (have > 0 && r.StatusCode != System.Net.HttpStatusCode.PartialContent) {
+                file.SetLength(0);
+                have = 0;
+            }
+
+            await using var body = await r.Content.ReadAsStreamAsync(quiet.Token);
+            var buffer = new byte[Chunk];
+            while (have < size) {
+                var may = allowed();
+                if (may <= 0) throw new AllowanceUsed();
+
+                var want = (int)Math.Min(Math.Min(Chunk, may), size - have);
+                var n = await body.ReadAtLeastAsync(buffer.AsMemory(0, want), want, throwOnEndOfStream: false, quiet.Token);
+                if (n == 0) throw new NetworkTrouble("the storage ended the file early");
+
+                await file.WriteAsync(buffer.AsMemory(0, n), ct);
+                have += n;
+                progress(n);
+                quiet.CancelAfter(Silence);
+            }
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) {
+            throw new NetworkTrouble("the storage went silent");
+        }
+    }
+
     // Turns a response that is not a success into the kind it stands for: a 5xx, a 404, a cap, or any
     // other refusal.
     private static async Task Refuse(HttpResponseMessage r, CancellationToken ct) {

@@ -68,7 +68,7 @@ public sealed class FolderCopy
     {
         var chosen = folders();
         if (chosen.Count == 0)
-            return new PassResult(PassState.Finished, now() + Every, Ok: 0, Waiting: 0, Failed: 0);
+            return new PassResult(PassState.Done, now() + Every, Fetched: 0, Waiting: 0, Failed: 0);
 
         SyncState state;
         try
@@ -77,12 +77,12 @@ public sealed class FolderCopy
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            return Note(new PassResult(PassState.FolderMissing, now() + Every, 0, 0, 0),
+            return Note(new PassResult(PassState.Failed, now() + Every, 0, 0, 0),
                         $"Копия папок: запись не читается: {e.GetType().Name}");
         }
         catch (Exception e) when (e is InvalidDataException or JsonException)
         {
-            return Note(new PassResult(PassState.FolderMissing, now() + Every, 0, 0, 0),
+            return Note(new PassResult(PassState.Failed, now() + Every, 0, 0, 0),
                         "Копия папок: запись повреждена, ничего не делаю");
         }
 
@@ -137,14 +137,14 @@ public sealed class FolderCopy
         {
             // An explicit state wins, then a block set during the pass, then out-of-space if any
             // file hit a full cloud; otherwise the pass counts as loaded.
-            var s   = st ?? blocked ?? ((cloudFull || fullWaiting) ? PassState.OutOfSpace : PassState.Loaded);
+            var s   = st ?? blocked ?? ((cloudFull || fullWaiting) ? PassState.CloudFull : PassState.Done);
             var due = st is null
-                ? (s == PassState.Loaded
+                ? (s == PassState.Done
                     ? c.now() + (checking > 0 ? TimeSpan.FromSeconds(30) : Every)
                     : c.now() + CapRetry)
                 : next;
-            return new PassResult(s, due, Ok: 0, Waiting: waiting, Failed: failed,
-                                  Sent: sent, Unsent: 0, Checking: checking, Shared: 0);
+            return new PassResult(s, due, Fetched: 0, Waiting: waiting, Failed: failed,
+                                  Sent: sent, Checking: checking);
         }
 
         private void Save() => state.Save(c.statePath);
@@ -397,26 +397,25 @@ public sealed class FolderCopy
             {
                 // An upload that already has an operation id is resumed; if the server no longer
                 // knows it, a new one is begun.
-                var answer = u.Id is { } id ? await c.api.Resume(id, ct) : null;
+                var answer = u.Id is { } id ? await c.api.UploadStatus(id, ct) : null;
                 if (answer is null)
                 {
-                    answer = await c.api.Begin(new() { Folder = u.Folder, Name = u.Name,
-                                                       Sha256 = u.Sha, Size = u.Size, NodeId = u.Target });
-                    u.Id = answer.OperationId;
+                    answer = await c.api.StartUpload(u.Key, u.Name, u.Size, u.Sha, null, u.Folder, u.Target, ct);
+                    u.Id = answer.Id;
                     // The operation id is saved at once so a crash or network loss later resumes
                     // this upload instead of starting over.
                     Save();
                 }
 
-                if (answer.Status is "rejected_duplicate" or "quota_exceeded")
+                if (answer.State is "rejected_duplicate" or "quota_exceeded")
                     throw new ApiException(507, "no space");     // the server refused it outright
 
-                if (answer.Status == "deduplicated")
+                if (answer.State == "deduplicated")
                     Finish(u, answer);
                 else
                 {
                     await SendParts(u, answer);
-                    Finish(u, await c.api.Commit(u.Id!.Value, ct));
+                    Finish(u, (await c.api.UploadStatus(u.Id!.Value, ct))!);
                 }
             }
             catch (ApiException e) when (e.Status == 507)

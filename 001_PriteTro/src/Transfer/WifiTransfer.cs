@@ -96,7 +96,7 @@ public sealed partial class WifiTransfer : IAsyncDisposable
         if (forget && keys.Load() is { } saved)
         {
             // Cloud failures are swallowed so the local pairing is still forgotten when offline.
-            try { await api.RemoveReceiver(saved.ReceiverId); } catch (Exception e)
+            try { await api.RemoveReceiver(saved.ReceiverId, default); } catch (Exception e)
             when (e is ApiException or HttpRequestException or TaskCanceledException) { }
 
             keys.Forget();
