@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using PriteTro.Transfer.Receiver;
+using static PriteTro.Transfer.Receiver;
 
 namespace PriteTro.App
 {

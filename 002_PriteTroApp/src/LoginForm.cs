@@ -104,7 +104,7 @@ sealed class LoginForm : Form
         try
         {
             // The device name goes with the sign-in, so the server can tell this computer apart.
-            await api.Login(account.Text, password.Text, TrayApp.DeviceName);
+            await api.Login(account.Text, password.Text, TrayApp.DeviceName, default);
             // The password is cleared only after a successful sign-in; after a failure it stays so
             // the user can try again.
             password.Clear();

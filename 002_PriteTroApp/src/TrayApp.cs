@@ -362,13 +362,14 @@ internal sealed class TrayApp : ApplicationContext
             await wifi.DisposeAsync();
             wifi = null;
         }
+        if (settings.WifiOn && wifi is null) _ = StartWifi();
         // While paused, the folder, drive letter, space and profile are still set up, but no sync
         // or copy engine starts.
         if (pause.Checked) return;
 
         engine = new DiskSync(api, new Downloader(), new PartSender(),
             settings.SyncFolder, settings.DailyAllowanceMb * 1_000_000L,
-            machineComputer: FolderCopy.Top(Environment.MachineName));
+            notHere: FolderCopy.Top(Environment.MachineName));
         // moved is volatile and written from worker threads. Refresh reads it once into a local so
         // it sees one consistent Progress object.
         engine.Moved += p => moved = p;
@@ -385,7 +386,7 @@ internal sealed class TrayApp : ApplicationContext
             _ = UpdateSpace();                                 // новый файл занял место — и Корзина тоже
             // Begin is re-entered on the UI thread: it stops this runner and shows the login
             // dialog.
-            if (r.State == PassState.NeedsSignIn)
+            if (r.State == PassState.NeedLogin)
                 window.BeginInvoke(async () => { Show(); await Begin(); });
         };
         Watch(settings.SyncFolder);
@@ -444,9 +445,9 @@ internal sealed class TrayApp : ApplicationContext
         var extra = copyResult?.State switch
         {
             null => "",
-            PassState.NeedsOnline => " · нет связи",
+            PassState.Offline => " · нет связи",
             PassState.CloudFull => " · место в облаке закончилось",
-            PassState.Unreadable => " · запись о копии не читается",
+            PassState.Failed => " · запись о копии не читается",
             _ when pending > 0 || copyResult!.Waiting > 0 => $" · скопировано {copied}, ждут {pending + copyResult!.Waiting}",
             _ => $" · скопировано: {copied}",
         };
@@ -460,8 +461,7 @@ internal sealed class TrayApp : ApplicationContext
     private static string FreshFolder()
     {
         var folder = AppSettings.DefaultSyncFolder;
-        for (var n = 1; Directory.Exists(n == 1 ? folder : $"{folder} {n}") &&
-                        Directory.EnumerateFileSystemEntries(n == 1 ? folder : $"{folder} {n}").Any(); n++)
+        for (var n = 1; Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any(); n++)
             folder = $"{AppSettings.DefaultSyncFolder} {n + 1}";
         return folder;
     }
@@ -572,7 +572,7 @@ internal sealed class TrayApp : ApplicationContext
         var was = holdPanel.Visible;
         // The panel shows only while a pass is held for confirmation. It is hidden again by any
         // other result.
-        holdPanel.Visible = r.State == PassState.NeedsConfirm;
+        holdPanel.Visible = r.State == PassState.ConfirmDelete;
         if (!holdPanel.Visible) return;
         // «Оставить в облаке» разумно только когда ушедшее с диска ещё не перенесено
         keep.Visible = r.HeldHere > 0;
@@ -607,7 +607,7 @@ internal sealed class TrayApp : ApplicationContext
             "Загрузить их снова в облако? «Нет» оставит всё как есть.",
             DriveLabel, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
         if (ask != System.Windows.Forms.DialogResult.Yes) return;
-        engine.UploadAgain(gone.Select(g => g.Id));
+        engine.UploadAgain(gone.Select(g => g.Node));
         runner?.WakeNow();
     }
 
@@ -632,13 +632,13 @@ internal sealed class TrayApp : ApplicationContext
         {
             // Failures here are ignored. Space info is optional, and the last shown values stay
             // until a later call succeeds.
-            var (used, limit, plan, until) = await api.Space();
+            var (used, limit, plan, until) = await api.Space(default);
             window.BeginInvoke(() =>
             {
                 spaceUsed = used;
                 spaceLimit = limit;
                 // Тариф мог кончиться между обменами — до следующего файла; плашка не должна врать
-                if (last?.State == PassState.StoppedByDays)
+                if (last?.State == PassState.CloudFull)
                     Say(Status(last), StatusText.MoodOf(last));
                 space.Text = $"В облаке занято {Size(used)}" + (limit is { } cap ? $" из {Size(cap)}" : ", без ограничения")
                            + StatusText.Plan(plan, until, limit);
@@ -739,7 +739,7 @@ internal sealed class TrayApp : ApplicationContext
             : w.State switch
             {
                 WifiTransfer.Ready.Listening => received.Count > 0 ? $"готова к приёму · получено {received.Count}" : "готова к приёму",
-                WifiTransfer.Ready.NeedSignIn => "ждёт связи с сервером IXVERIO",
+                WifiTransfer.Ready.Offline => "ждёт связи с сервером IXVERIO",
                 WifiTransfer.Ready.NoNetwork => "нет домашней сети",
                 WifiTransfer.Ready.Failed => "не удалось начать приём",
                 _ => "включается…",
@@ -752,8 +752,8 @@ internal sealed class TrayApp : ApplicationContext
     {
         try
         {
-            var p = await api.Profile();
-            var photo = p.HasAvatar ? await api.Avatar() : null;
+            var p = await api.Profile(default);
+            var photo = p.HasAvatar ? await api.Avatar(default) : null;
             window.BeginInvoke(() => ShowProfile(p, photo));
         }
         catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException) { }
@@ -818,8 +818,8 @@ internal sealed class TrayApp : ApplicationContext
     {
         try
         {
-            var all = await api.AllFiles();
-            var newest = Activity.Newest(all);
+            var all = await api.AllFiles(default);
+            var newest = Activity.Newest(all, 50);
             window.BeginInvoke(() =>
             {
                 // Entries from the site are added only for nodes not already present, and after
@@ -936,7 +936,7 @@ internal sealed class TrayApp : ApplicationContext
         string text;
         try
         {
-            var (link, expires) = await api.ShareAlbum(files.Select(x => x.Node).ToList(), title, days);
+            var (link, expires) = await api.ShareAlbum(files.Select(x => x.Node).ToList(), title, days, default);
             // Clipboard failure throws ExternalException, which is caught below. The link was
             // already created on the server by then.
             Clipboard.SetText(link.ToString());
@@ -974,7 +974,7 @@ internal sealed class TrayApp : ApplicationContext
         string text;
         try
         {
-            var (link, expires) = await api.Share(node, days);
+            var (link, expires) = await api.Share(node, days, default);
             Clipboard.SetText(link.ToString());
             text = $"Ссылка на «{name}» скопирована. Кто её получит, откроет этот файл без аккаунта.\n\n" +
                    $"{(expires is { } d ? $"Ссылка работает до {d.ToLocalTime():dd.MM.yyyy HH:mm}." : "Срок у ссылки не ограничен.")}" +
@@ -1052,7 +1052,7 @@ internal sealed class TrayApp : ApplicationContext
             wifi = null;
             WifiChanged();
         }
-        await api.SignOut();
+        await api.SignOut(default);
         ShowProfile(null, null);
         // The folder is reset to null so Begin picks a fresh one after the next sign-in.
         settings = settings with { SyncFolder = null, CopyFolders = Array.Empty<CopyFolder>() };
