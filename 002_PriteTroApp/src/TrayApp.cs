@@ -255,6 +255,7 @@ internal sealed class TrayApp : ApplicationContext
         wifiLine.Text = "выключена";
         wifiTop.Controls.Add(wifiOpen);
         wifiLine.Width = 330;
+        col.Controls.Add(wifiTop);
         var settingsBox = new GroupBox { Text = "Настройки", Width = 600, Height = 188, Margin = new Padding(3, 12, 3, 3) };
         var grid = new TableLayoutPanel
         {
