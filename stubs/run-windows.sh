@@ -9,6 +9,8 @@ cd "$(dirname "$0")/.."
 server=${SERVER:-http://127.0.0.1:5080}
 out=${OUT:-/tmp/pritetro-win}
 export WINEPREFIX=${WINEPREFIX:-$HOME/.wine-pritetro} WINEDEBUG=${WINEDEBUG:--all} WINEDLLOVERRIDES=${WINEDLLOVERRIDES:-winemenubuilder.exe=d}
+# Under Wine the runtime's double-mapped (W^X) code memory ends in "Internal CLR error" in a finalizer.
+export DOTNET_EnableWriteXorExecute=0
 
 export PATH="/usr/lib/wine:$PATH"    # Debian keeps wine64 and wineserver here
 if ! command -v wine64 >/dev/null || ! command -v Xvfb >/dev/null; then
