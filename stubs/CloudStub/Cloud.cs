@@ -156,19 +156,18 @@ public sealed class Cloud
     private static async Task<JsonNode> Body(HttpContext c) =>
         await JsonNode.ParseAsync(c.Request.Body) ?? new JsonObject();
 
-    /// <summary>Files land as a new node, or as a new version of the node the upload names.</summary>
+    /// <summary>
+    /// Files land as a new node, or as a new version of the node the upload names; the upload then
+    /// names the node and version it became.
+    /// </summary>
     private Guid Land(Upload u)
     {
-        if (u.Target is { } t && nodes.TryGetValue(t, out var target) && target.Owner == u.Owner && !target.Trashed)
-        {
-            target.Versions.Add(new(Guid.NewGuid(), u.Sha, u.Size, DateTimeOffset.UtcNow));
-            target.OnPc = false;
-            return target.Id;
-        }
+        if (u.Target is not { } t || !nodes.TryGetValue(t, out var n) || n.Owner != u.Owner || n.Trashed)
+            nodes[(n = new Node(Guid.NewGuid(), u.Owner, u.Name, u.Folder)).Id] = n;
 
-        var n = new Node(Guid.NewGuid(), u.Owner, u.Name, u.Folder);
         n.Versions.Add(new(Guid.NewGuid(), u.Sha, u.Size, DateTimeOffset.UtcNow));
-        nodes[n.Id] = n;
+        n.OnPc = false;
+        (u.NodeId, u.VersionId) = (n.Id, n.Last.Id);
         return n.Id;
     }
 
@@ -339,8 +338,7 @@ public sealed class Cloud
                 // Bytes the storage already holds are not sent again.
                 if (blobs.ContainsKey(sha))
                 {
-                    u.NodeId = Land(u);
-                    u.VersionId = nodes[u.NodeId.Value].Last.Id;
+                    Land(u);
                     u.State = "deduplicated";
                 }
                 return Results.Json(Answer(u));
@@ -406,8 +404,7 @@ public sealed class Cloud
                 }
                 blobs[u.Sha] = bytes;
                 u.Parts.Clear();
-                u.NodeId = Land(u);
-                u.VersionId = nodes[u.NodeId.Value].Last.Id;
+                Land(u);
                 u.State = "done";
                 return Results.Json(Answer(u));
             }
