@@ -7,10 +7,18 @@ public sealed partial class DiskSync
         /// <summary>
         /// Runs one item's work and sorts what it throws: the network, a finished session and a cancel
         /// stop the pass; a full disk blocks it; a file changed meanwhile only waits; anything else is
-        /// this item's own failure and puts it on backoff. Success forgets earlier failures.
+        /// this item's own failure and puts it on backoff. Success forgets earlier failures. An item
+        /// still on backoff is not run and counts as failed.
         /// </summary>
         private async Task Guard(string key, string path, Func<Task> work)
         {
+            if (Waits(key))
+            {
+                failed++;
+
+                return;
+            }
+
             try
             {
                 await work();
@@ -66,6 +74,10 @@ public sealed partial class DiskSync
 
                 if (a is null)
                 {
+                    // The key of an upload the cloud dropped would not begin a new one.
+                    if (u.Id is not null)
+                        u.Key = Guid.NewGuid().ToString();
+
                     a = await s.api.StartUpload(u.Key, u.Name, u.Size, u.Sha, Mime(u.Name), u.Folder, u.Target, ct);
 
                     // Saved at once, so a stop from here on resumes this upload.
@@ -97,9 +109,9 @@ public sealed partial class DiskSync
             }
             catch (ApiException e) when (e.Status == 507 || e.Code == "quota_exceeded")
             {
-                // Held until the space is there again, as FolderCopy holds it.
+                // Held until the CloudFull pass tries again, in the same 10 minutes.
                 cloudFull = true;
-                state.Backoff["full:" + u.Path] = new(0, DateTimeOffset.MaxValue);
+                state.Backoff["full:" + u.Path] = new(0, s.now().AddMinutes(10));
 
                 Save();
             }

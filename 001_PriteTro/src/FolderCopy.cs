@@ -400,6 +400,9 @@ public sealed class FolderCopy
                 var answer = u.Id is { } id ? await c.api.UploadStatus(id, ct) : null;
                 if (answer is null)
                 {
+                    // The key of an upload the server dropped would not begin a new one.
+                    if (u.Id is not null)
+                        u.Key = Guid.NewGuid().ToString();
                     answer = await c.api.StartUpload(u.Key, u.Name, u.Size, u.Sha, null, u.Folder, u.Target, ct);
                     u.Id = answer.Id;
                     // The operation id is saved at once so a crash or network loss later resumes

@@ -24,7 +24,8 @@ public static class StatusText
         double value = bytes;
         var unit = 0;
 
-        while (Math.Abs(value) >= 1000 && unit < Units.Length - 1)
+        // Rounded first, so 999,6 КБ reads "1 МБ".
+        while (Math.Abs(Math.Round(value)) >= 1000 && unit < Units.Length - 1)
         {
             value /= 1000;
             unit++;

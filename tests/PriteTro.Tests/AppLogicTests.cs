@@ -52,6 +52,7 @@ public sealed class AppLogicTests
     public void StatusTextSaysEachStateWithItsMood()
     {
         Assert.Equal(("900 Б", "700 МБ", "1,5 ГБ"), (StatusText.Size(900), StatusText.Size(700_000_000), StatusText.Size(1_500_000_000)));
+        Assert.Equal("1 МБ", StatusText.Size(999_600));
 
         var done = Result(PassState.Done);
         Assert.Equal(StatusText.Mood.Good, StatusText.MoodOf(done));

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using CloudStub;
 
@@ -18,8 +19,8 @@ public sealed class CopyAndShareTests : IAsyncLifetime
         Directory.Delete(pictures, true);
     }
 
-    private FolderCopy Copy(CloudApi api) =>
-        new(api, new PartSender(), home, "PC1", () => [new CopyFolder(pictures, "Изображения")], [], settle: TimeSpan.Zero);
+    private FolderCopy Copy(CloudApi api, PartSender? sender = null) =>
+        new(api, sender ?? new PartSender(), home, "PC1", () => [new CopyFolder(pictures, "Изображения")], [], settle: TimeSpan.Zero);
 
     [Fact]
     public async Task AChosenFolderIsCopiedAndAChangeBecomesANewVersion()
@@ -54,6 +55,26 @@ public sealed class CopyAndShareTests : IAsyncLifetime
         Assert.Equal(PassState.CloudFull, (await copy.Pass(default)).State);
         Assert.Equal((0, 1), copy.Count);
         Assert.Empty(stand.Cloud.Files(small.Id));
+    }
+
+    [Fact]
+    public async Task AnUploadTheCloudDroppedIsBegunAgainUnderANewKey()
+    {
+        var api = await stand.SignIn();
+        Guid? dropped = null;
+        // The storage fails the first part, and the cloud drops the upload meanwhile.
+        var copy = Copy(api, new PartSender(new Between(rq =>
+        {
+            if (dropped is not null) return null;
+            dropped = Guid.Parse(rq.RequestUri!.Segments[^2].TrimEnd('/'));
+            return new(HttpStatusCode.ServiceUnavailable);
+        })));
+        File.WriteAllText(Path.Combine(pictures, "sea.jpg"), "sea bytes");
+        Assert.Equal(PassState.Offline, (await copy.Pass(default)).State);
+
+        await api.Abort(dropped!.Value, default);
+        Assert.Equal(1, (await copy.Pass(default)).Sent);
+        Assert.Equal("sea bytes", Encoding.UTF8.GetString(Assert.Single(stand.Cloud.Files(stand.Seed)).Bytes));
     }
 
     [Fact]

@@ -33,6 +33,13 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
+    public void InsideTakesADriveRootAsTheFolder()
+    {
+        var root = Path.GetPathRoot(dir)!;
+        Assert.Equal(Path.Combine(root, "a", "b.txt"), SafeNames.Inside(root, Path.Combine("a", "b.txt")));
+    }
+
+    [Fact]
     public void CandidatesNumberTheNameAndEndWithTheNode()
     {
         var node = Guid.NewGuid();

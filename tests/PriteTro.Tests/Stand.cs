@@ -48,3 +48,10 @@ public sealed class Stand : IAsyncDisposable
         public void Clear() => Token = null;
     }
 }
+
+/// <summary>Stands between a downloader or part sender and the storage: <c>answer</c> may answer or change a request; null sends it on.</summary>
+public sealed class Between(Func<HttpRequestMessage, HttpResponseMessage?> answer) : DelegatingHandler(new SocketsHttpHandler())
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+        answer(request) is { } r ? Task.FromResult(r) : base.SendAsync(request, ct);
+}

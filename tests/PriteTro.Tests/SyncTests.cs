@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 
 namespace PriteTro.Tests;
@@ -22,8 +23,8 @@ public sealed class SyncTests : IAsyncLifetime
         Directory.Delete(folder, true);
     }
 
-    private DiskSync Sync(CloudApi? with = null, long allowance = 0) =>
-        new(with ?? api, new Downloader(), new PartSender(), folder, allowance, () => clock, _ => long.MaxValue,
+    private DiskSync Sync(CloudApi? with = null, long allowance = 0, Downloader? downloader = null, PartSender? sender = null) =>
+        new(with ?? api, downloader ?? new Downloader(), sender ?? new PartSender(), folder, allowance, () => clock, _ => long.MaxValue,
             p => { recycled.Add(p); File.Delete(p); return true; }, TimeSpan.Zero);
 
     private string Here(string rel) => Path.Combine(folder, rel);
@@ -158,5 +159,54 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Equal(1, (await sync.Pass(default)).Sent);
         Assert.Equal("keep me", Cloud()["keep.txt"]);
         Assert.Empty(sync.GoneInCloud());
+    }
+
+    [Fact]
+    public async Task AFailedFileWaitsOutItsBackoff()
+    {
+        stand.Cloud.Put(stand.Seed, "", "lost.txt", Encoding.UTF8.GetBytes("not in the storage"));
+        var asked = 0;
+        var sync = Sync(downloader: new Downloader(new Between(_ => { asked++; return new(HttpStatusCode.NotFound); })));
+
+        for (var i = 0; i < 3; i++)
+            Assert.Equal(1, (await sync.Pass(default)).Failed);
+        Assert.Equal(1, asked);
+
+        clock = clock.AddHours(2);
+        await sync.Pass(default);
+        Assert.Equal(2, asked);
+    }
+
+    [Fact]
+    public async Task AFileHeldForAFullCloudIsTriedAgainWhenThePassRetries()
+    {
+        var small = stand.Cloud.AddAccount("small@example.com", "+10000000001", "small-pass", "Вера", "", limit: 5);
+        var sync = Sync(await stand.SignIn("small@example.com", "small-pass"));
+        Write("big.txt", "twenty bytes of text");
+        Assert.Equal(PassState.CloudFull, (await sync.Pass(default)).State);
+
+        small.Limit = null;
+        Write("big.txt", "twenty bytes, edited");
+        clock = clock.AddMinutes(11);
+        Assert.Equal(1, (await sync.Pass(default)).Sent);
+        Assert.Equal("twenty bytes, edited", Encoding.UTF8.GetString(Assert.Single(stand.Cloud.Files(small.Id)).Bytes));
+    }
+
+    [Fact]
+    public async Task AnUploadTheCloudDroppedIsBegunAgainUnderANewKey()
+    {
+        var puts = 0;
+        // The first part changes on the way, so the cloud refuses the sum and drops the upload.
+        var sync = Sync(sender: new PartSender(new Between(rq =>
+        {
+            if (++puts == 1) rq.Content = new ByteArrayContent("other bytes"u8.ToArray());
+            return null;
+        })));
+        Write("report.txt", "the report");
+        Assert.Equal(1, (await sync.Pass(default)).Failed);
+
+        clock = clock.AddHours(2);
+        Assert.Equal(1, (await sync.Pass(default)).Sent);
+        Assert.Equal("the report", Cloud()["report.txt"]);
     }
 }
