@@ -56,8 +56,8 @@ public sealed record AppSettings
 		// The full path is taken so that the Inside check compares absolute paths.
 		var folder = Path.GetFullPath(Path.Combine(downloads, "С телефона"));
 		// With no copy folder set, the phone folder is always returned; it is refused when it
-		// equals or lies under the copy folder.
-		return SyncFolder is { } s && Inside(folder, s) ? null : folder;
+		// equals or lies under the copy folder, which an empty value puts in the profile.
+		return SyncFolder is { } s && Inside(folder, s.Length > 0 ? s : DefaultSyncFolder) ? null : folder;
 	}
 
 	// путь совпадает с папкой или лежит внутри неё

@@ -373,8 +373,8 @@ public sealed class FolderCopy
                 if (Waits($"full:{u.Path}")) { fullWaiting = true; waiting++; continue; }
 
                 var l = Look(u.Path);
-                // Size or time differs from what was queued. If the hash still matches, the upload
-                // is only held back; otherwise it is dropped.
+                // Size or time differs from what was queued. If the hash still matches, the queued
+                // stamps follow the file and the upload is only held back; otherwise it is dropped.
                 if (l is null || l.Size != u.Size || l.Mtime != u.Mtime)
                 {
                     if (Sum(u.Path) != u.Sha)
@@ -383,6 +383,8 @@ public sealed class FolderCopy
                         Save();
                         continue;
                     }
+                    (u.Size, u.Mtime) = (l!.Size, l.Mtime);
+                    Save();
                     waiting++;
                     continue;
                 }
@@ -425,9 +427,8 @@ public sealed class FolderCopy
             {
                 cloudFull = true;
                 fullWaiting = true;
-                // The full-storage backoff never expires on its own, so this file stays held until
-                // the record is cleared, for example by an account change.
-                state.Backoff[$"full:{u.Path}"] = new(0, DateTimeOffset.MaxValue);
+                // The full-storage hold ends when the CloudFull pass retries, an hour on.
+                state.Backoff[$"full:{u.Path}"] = new(0, c.now() + CapRetry);
                 Save();
             }
             catch (ApiException e) when (e.Status == 401)

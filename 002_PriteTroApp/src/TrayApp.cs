@@ -345,7 +345,7 @@ internal sealed class TrayApp : ApplicationContext
             if (firstStart && settings.SyncFolder is null && !Autostart.On)
                 startWithWindows.Checked = true;
         }
-        if (settings.SyncFolder is null)
+        if (string.IsNullOrEmpty(settings.SyncFolder))
         {
             settings = settings with { SyncFolder = FreshFolder() };
             settings.Save(home);

@@ -9,6 +9,7 @@ public sealed class CopyAndShareTests : IAsyncLifetime
     private readonly string home = Directory.CreateTempSubdirectory("pritetro-home-").FullName;
     private readonly string pictures = Directory.CreateTempSubdirectory("pritetro-pictures-").FullName;
     private Stand stand = null!;
+    private DateTimeOffset clock = DateTimeOffset.UtcNow;
 
     public async Task InitializeAsync() => stand = await Stand.Start();
 
@@ -20,7 +21,7 @@ public sealed class CopyAndShareTests : IAsyncLifetime
     }
 
     private FolderCopy Copy(CloudApi api, PartSender? sender = null) =>
-        new(api, sender ?? new PartSender(), home, "PC1", () => [new CopyFolder(pictures, "Изображения")], [], settle: TimeSpan.Zero);
+        new(api, sender ?? new PartSender(), home, "PC1", () => [new CopyFolder(pictures, "Изображения")], [], () => clock, TimeSpan.Zero);
 
     [Fact]
     public async Task AChosenFolderIsCopiedAndAChangeBecomesANewVersion()
@@ -55,6 +56,11 @@ public sealed class CopyAndShareTests : IAsyncLifetime
         Assert.Equal(PassState.CloudFull, (await copy.Pass(default)).State);
         Assert.Equal((0, 1), copy.Count);
         Assert.Empty(stand.Cloud.Files(small.Id));
+
+        // Space freed meanwhile is used when the pass retries, an hour on.
+        small.Limit = null;
+        clock = clock.AddHours(1);
+        Assert.Equal(1, (await copy.Pass(default)).Sent);
     }
 
     [Fact]
@@ -75,6 +81,20 @@ public sealed class CopyAndShareTests : IAsyncLifetime
         await api.Abort(dropped!.Value, default);
         Assert.Equal(1, (await copy.Pass(default)).Sent);
         Assert.Equal("sea bytes", Encoding.UTF8.GetString(Assert.Single(stand.Cloud.Files(stand.Seed)).Bytes));
+    }
+
+    [Fact]
+    public async Task AQueuedFileThatWasOnlyTouchedIsSent()
+    {
+        var offline = true;
+        var copy = Copy(await stand.SignIn(), new PartSender(new Between(_ => offline ? new(HttpStatusCode.ServiceUnavailable) : null)));
+        var sea = Path.Combine(pictures, "sea.jpg");
+        File.WriteAllText(sea, "sea bytes");
+        Assert.Equal(PassState.Offline, (await copy.Pass(default)).State);
+
+        offline = false;
+        File.SetLastWriteTimeUtc(sea, DateTime.UtcNow.AddMinutes(-1));
+        Assert.Equal(1, (await copy.Pass(default)).Sent);
     }
 
     [Fact]
