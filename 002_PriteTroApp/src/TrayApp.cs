@@ -1016,7 +1016,8 @@ internal sealed class TrayApp : ApplicationContext
         if (dialog.ShowDialog(window) != DialogResult.OK || dialog.SelectedPath
             .Equals(settings.SyncFolder, StringComparison.OrdinalIgnoreCase)) return;
         // Counting stops at 1001 files so a huge tree is not walked. 1001 shows as "больше 1000".
-        var existing = Directory.EnumerateFiles(dialog.SelectedPath, "*", SearchOption.AllDirectories).Take(1001).Count();
+        // Subfolders that can't be read are passed over, as the sync's own walk passes them over.
+        var existing = Directory.EnumerateFiles(dialog.SelectedPath, "*", new EnumerationOptions { RecurseSubdirectories = true }).Take(1001).Count();
         if (existing > 0)
         {
             var ask = System.Windows.Forms.MessageBox.Show(window,
@@ -1103,8 +1104,8 @@ internal sealed class TrayApp : ApplicationContext
             // cannot widen the tray menu.
             statusLine.Text = shown.Length > 70 ? shown[..70] + "…" : shown;
         }
-        var tip = moved?.File is { } m
-            ? $"IXVERIO Cloud: {(moved.Up ? "отправляю" : "скачиваю")} {m}"
+        var tip = moved is { File: { } m } p
+            ? $"IXVERIO Cloud: {(p.Up ? "отправляю" : "скачиваю")} {m}"
             : "IXVERIO Cloud: " + shown;
         // NotifyIcon.Text throws past 127 characters. The text is cut to 126 characters plus an
         // ellipsis, which gives exactly 127.
@@ -1139,7 +1140,8 @@ internal sealed class TrayApp : ApplicationContext
         stop?.Cancel();
         // Only the sync task gets up to five seconds and Wi-Fi up to three. Environment.Exit then
         // ends everything else, including the copy task.
-        running?.Wait(TimeSpan.FromSeconds(5));
+        // A task that ended cancelled is done, and the exit goes on, as Stop treats it.
+        try { running?.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException e) when (e.InnerException is OperationCanceledException) { }
         wifi?.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
         Log.Info($"Программа закрыта, процесс {Environment.ProcessId}");
         Environment.Exit(0);
