@@ -18,7 +18,7 @@ if ! command -v wine64 >/dev/null || ! command -v Xvfb >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq wine64 xvfb
 fi
 
-dotnet publish 002_PriteTroApp -c Release -r win-x64 --self-contained -o "$out" -nologo -v quiet
+dotnet publish PriteTro.App -c Release -r win-x64 --self-contained -o "$out" -nologo -v quiet
 
 if [ -z "${DISPLAY:-}" ]; then
     Xvfb :99 -screen 0 1280x900x24 >/dev/null 2>&1 &
