@@ -75,7 +75,6 @@ internal sealed class TrayApp : ApplicationContext
     private readonly Label wifiLine = new()
         { AutoSize = false, Width = 420, Height = 22, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly bool wifiLocal;
-    private const bool WifiShown = false;
     private volatile Progress? moved;
     private volatile string? statusNow;
     private StatusText.Mood mood = StatusText.Mood.Working;
@@ -531,7 +530,7 @@ internal sealed class TrayApp : ApplicationContext
         var soon = new System.Threading.Timer(_ => runner?.WakeNow(), null, Timeout.Infinite, Timeout.Infinite);
         void Trip(object _, FileSystemEventArgs e)
         {
-            if (e.FullPath.Contains(".pritetro")) return; // служебный файл копии
+            if (e.FullPath.Contains(DiskSync.ServiceFolder)) return; // служебный файл копии
             soon.Change(TimeSpan.FromSeconds(4), Timeout.InfiniteTimeSpan);
         }
         watcher.Created += Trip;
@@ -723,7 +722,7 @@ internal sealed class TrayApp : ApplicationContext
         try
         {
             // A failed bind is only logged. The transfer object stays and reports its own State.
-            await transfer.Start(52580, wifiLocal);
+            await transfer.Start(Receiver.UsualPort, wifiLocal);
             Log.Info($"Передача по Wi-Fi: приём включён, порт {transfer.Receiver?.Port}");
         }
         catch (IOException)

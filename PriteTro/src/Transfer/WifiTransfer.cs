@@ -50,7 +50,7 @@ public sealed partial class WifiTransfer : IAsyncDisposable
 
     /// <param name="port">The port a paired computer is reached on.</param>
     /// <param name="onlyThisComputer">Refuse connections from other computers on the same network.</param>
-    public async Task Start(int port = 52580, bool onlyThisComputer = false)
+    public async Task Start(int port = Receiver.UsualPort, bool onlyThisComputer = false)
     {
         // The certificate is made once per instance and survives Stop, so a restart keeps the same
         // pin.
