@@ -595,18 +595,18 @@ internal sealed class TrayApp : ApplicationContext
         var gone = engine.GoneInCloud();
         if (gone.Count == 0)
         {
-            System.Windows.Forms.MessageBox.Show("Файлов, удалённых в облаке и оставшихся на компьютере, нет.", DriveLabel);
+            MessageBox.Show("Файлов, удалённых в облаке и оставшихся на компьютере, нет.", DriveLabel);
             return;
         }
         var sample = string.Join("\n", gone.Take(15).Select(g => g.Path));
         // The list is capped at 15 paths so the message box stays on screen. For example, 40 files
         // shows 15 and "… и ещё 25".
         if (gone.Count > 15) sample += $"\n… и ещё {gone.Count - 15}";
-        var ask = System.Windows.Forms.MessageBox.Show(
+        var ask = MessageBox.Show(
             $"Эти файлы удалены в облаке и остались на компьютере: {gone.Count}.\n\n{sample}\n\n" +
             "Загрузить их снова в облако? «Нет» оставит всё как есть.",
-            DriveLabel, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
-        if (ask != System.Windows.Forms.DialogResult.Yes) return;
+            DriveLabel, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        if (ask != DialogResult.Yes) return;
         engine.UploadAgain(gone.Select(g => g.Node));
         runner?.WakeNow();
     }
@@ -964,7 +964,7 @@ internal sealed class TrayApp : ApplicationContext
             text = e is ExternalException ? "Ссылка получена, но буфер обмена занят другой программой. Попробуйте ещё раз."
                                           : "Нет связи с сервером. Попробуйте позже.";
         }
-        System.Windows.Forms.MessageBox.Show(window, text, "Поделиться альбомом", System.Windows.Forms.MessageBoxButtons.OK, icon);
+        MessageBox.Show(window, text, "Поделиться альбомом", MessageBoxButtons.OK, icon);
     }
 
     /// <summary>Ссылка на файл из облака: на выбранный срок или бессрочно, адрес — в буфер обмена.</summary>
@@ -998,8 +998,8 @@ internal sealed class TrayApp : ApplicationContext
             text = e is ExternalException ? "Ссылка получена, но буфер обмена занят другой программой. Попробуйте ещё раз."
                                           : "Нет связи с сервером. Попробуйте позже.";
         }
-        System.Windows.Forms.MessageBox.Show(window, text, "Поделиться ссылкой",
-            System.Windows.Forms.MessageBoxButtons.OK, icon);
+        MessageBox.Show(window, text, "Поделиться ссылкой",
+            MessageBoxButtons.OK, icon);
     }
 
     private async Task ChangeFolder()
@@ -1019,11 +1019,11 @@ internal sealed class TrayApp : ApplicationContext
         var existing = Directory.EnumerateFiles(dialog.SelectedPath, "*", new EnumerationOptions { RecurseSubdirectories = true }).Take(1001).Count();
         if (existing > 0)
         {
-            var ask = System.Windows.Forms.MessageBox.Show(window,
+            var ask = MessageBox.Show(window,
                 "В этой папке уже есть файлы" + (existing > 1000 ? ": больше 1000" : $": {existing}") +
                 ". Они будут отправлены в облако. Продолжить?", DriveLabel,
-                System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
-            if (ask != System.Windows.Forms.DialogResult.Yes) return;
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (ask != DialogResult.Yes) return;
         }
 
         await Stop();
@@ -1036,10 +1036,10 @@ internal sealed class TrayApp : ApplicationContext
 
     private async Task SignOut()
     {
-        var ask = System.Windows.Forms.MessageBox.Show(window,
+        var ask = MessageBox.Show(window,
             "Выйти из аккаунта? Диск исчезнет, файлы останутся в папке на компьютере.", DriveLabel,
-            System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
-        if (ask != System.Windows.Forms.DialogResult.Yes) return;
+            MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        if (ask != DialogResult.Yes) return;
         await Stop();
         if (letter is { } l && settings.SyncFolder is { } folder) VirtualDrive.Unmount(l, folder);
         letter = null;

@@ -93,14 +93,10 @@ public sealed partial class DiskSync
     {
         try
         {
-            var rows = new List<(Guid, string)>();
-
-            rows.AddRange(SyncState.Load(StatePath).Entries.Values
+            return [.. SyncState.Load(StatePath).Entries.Values
                 .Where(e => e.GoneInCloud)
                 .Select(e => (e.Node, e.Path))
-                .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase));
-
-            return rows.AsReadOnly();
+                .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase)];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
             or InvalidDataException or System.Text.Json.JsonException)
@@ -777,16 +773,16 @@ public sealed partial class DiskSync
                     return;
                 }
 
-                var local_sum = Sum(l.Path);
+                var localSum = Sum(l.Path);
 
-                if (local_sum is null)
+                if (localSum is null)
                 {
                     waiting++;
 
                     return;
                 }
 
-                if (local_sum == e.Sha)
+                if (localSum == e.Sha)
                 {
                     // Back to what was copied: recorded silently, nothing goes anywhere.
                     e.Size = l.Size;
@@ -882,8 +878,7 @@ public sealed partial class DiskSync
 
             for (var i = 1; ; i++)
             {
-                var label = folder;
-                var joined = Path.Combine(label, $"{name} (конфликт{(i > 1 ? $" {i}" : "")}){ext}");
+                var joined = Path.Combine(folder, $"{name} (конфликт{(i > 1 ? $" {i}" : "")}){ext}");
 
                 if (!taken.Contains(joined) && Free(joined))
                     return joined;
@@ -1225,11 +1220,11 @@ public sealed partial class DiskSync
                 while (true)
                 {
                     // A fresh link each round.
-                    var access = await s.api.Link(r.VersionId, ct)
+                    var link = await s.api.Link(r.VersionId, ct)
                         ?? throw new FileGone();
 
                     // The link must describe exactly this version.
-                    if (access.Size != r.Size || !string.Equals(access.Sha256, r.Sha256, StringComparison.OrdinalIgnoreCase))
+                    if (link.Size != r.Size || !string.Equals(link.Sha256, r.Sha256, StringComparison.OrdinalIgnoreCase))
                         throw new BadFile("the link describes another file");
 
                     // Measured again each round, because a refused attempt may have grown the part
@@ -1242,7 +1237,7 @@ public sealed partial class DiskSync
 
                     try
                     {
-                        await s.downloader.Get(access.Url, part, r.Size, () =>
+                        await s.downloader.Get(link.Url, part, r.Size, () =>
                         {
                             // A file still fetching across midnight gets the next day's own allowance.
                             if (Today != day)
@@ -1346,7 +1341,7 @@ public sealed partial class DiskSync
                 {
                     // Parts are numbered from 1. The last part takes what is left: with a part
                     // size of 8 and a 20-byte file, part 3 starts at 16 with length 4.
-                    var offset = (long)(part - 1) * a.PartSize;
+                    var offset = (part - 1) * a.PartSize;
                     var length = (int)Math.Min(a.PartSize, u.Size - offset);
 
                     // Sent before: its tag is already there, no need to read it back.

@@ -315,15 +315,15 @@ public sealed class FolderCopy
                 var root = Full(folder.Path);
                 // A stack is used, so the walk is depth-first. A skipped directory is dropped
                 // together with everything below it.
-                var queue = new Stack<string>([root]);
-                while (queue.Count > 0)
+                var pending = new Stack<string>([root]);
+                while (pending.Count > 0)
                 {
-                    var dir = queue.Pop();
+                    var dir = pending.Pop();
                     if (c.skip.Any(s => Inside(dir, s)))
                         continue;
 
                     foreach (var sub in Directory.EnumerateDirectories(dir, "*", opt))
-                        queue.Push(sub);
+                        pending.Push(sub);
 
                     var rel = Path.GetRelativePath(root, dir);
                     var cloud = string.Join('/', new[] { c.top, folder.CloudName }
@@ -468,7 +468,7 @@ public sealed class FolderCopy
 
                 foreach (var i in chunk)
                 {
-                    var offset = (long)(i - 1) * a.PartSize;
+                    var offset = (i - 1) * a.PartSize;
                     // Only the last part may be shorter. For example, a 250 MB file with 100 MB
                     // parts gives three parts, the last one 50 MB.
                     var length = (int)Math.Min(a.PartSize, u.Size - offset);
